@@ -3,7 +3,7 @@ using System;
 namespace JalvaZo
 {
     /// <summary>
-    /// Calls every job of ComPort once: Example [PIN [PUK]].
+    /// Calls every job of ComPort once: Example [PIN [PUK NEWPIN]].
     /// </summary>
     public class Program
     {
@@ -18,9 +18,9 @@ namespace JalvaZo
             {
                 Console.WriteLine("SupplyPIN: " + comPort.SupplyPIN(args[0], port));
             }
-            if (args.Length > 1)
+            if (args.Length > 2)
             {
-                Console.WriteLine("SupplyPUK: " + comPort.SupplyPUK(args[1], port));
+                Console.WriteLine("SupplyPUK: " + comPort.SupplyPUK(args[1], args[2], port));
             }
             Console.WriteLine("ReadSIM: " + comPort.ReadSIM());
         }

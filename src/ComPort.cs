@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 
@@ -30,9 +31,16 @@ namespace JalvaZo
                 // AT commands end with a carriage return, and WriteLine appends NewLine, so "ATI1"
                 // goes out as "ATI1\r".
                 port.NewLine = "\r";
-                // Open throws if the port is busy or missing. Nothing here catches it, so the
-                // exception leaves the method and the remaining ports go unscanned.
-                port.Open();
+                // Open throws if the port is busy or missing. Such a port is skipped, and the
+                // remaining ports are still scanned.
+                try
+                {
+                    port.Open();
+                }
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
+                {
+                    continue;
+                }
                 port.NewLine = "\r";
                 port.WriteLine("ATI1");
                 // ReadExisting returns only what is already buffered, so this wait is what lets
@@ -78,7 +86,14 @@ namespace JalvaZo
                 port.DtrEnable = true;
                 port.RtsEnable = true;
                 port.NewLine = "\r";
-                port.Open();
+                try
+                {
+                    port.Open();
+                }
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
+                {
+                    continue;
+                }
                 port.NewLine = "\r";
                 port.WriteLine("AT+CPIN?");
                 Thread.Sleep(3000);
@@ -121,7 +136,14 @@ namespace JalvaZo
                 port.DtrEnable = true;
                 port.RtsEnable = true;
                 port.NewLine = "\r";
-                port.Open();
+                try
+                {
+                    port.Open();
+                }
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
+                {
+                    continue;
+                }
                 port.NewLine = "\r";
                 port.WriteLine("AT+CPIN?");
                 Thread.Sleep(3000);
@@ -165,7 +187,14 @@ namespace JalvaZo
                 port.DtrEnable = true;
                 port.RtsEnable = true;
                 port.NewLine = "\r";
-                port.Open();
+                try
+                {
+                    port.Open();
+                }
+                catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
+                {
+                    continue;
+                }
                 port.NewLine = "\r";
                 port.WriteLine("AT+CIMI");
                 Thread.Sleep(3000);
@@ -237,7 +266,7 @@ namespace JalvaZo
             return result;
         }
 
-        public Boolean SupplyPUK(String puk, String port)
+        public Boolean SupplyPUK(String puk, String newPin, String port)
         {
             String[] ports = SerialPort.GetPortNames();
             Boolean result = false;
@@ -258,9 +287,9 @@ namespace JalvaZo
                     serialPort.Open();
                     serialPort.NewLine = "\r";
 
-                    // The PUK goes out in the same single-value AT+CPIN= form as a PIN, filtered
-                    // to digits.
-                    serialPort.WriteLine("AT+CPIN="+DigitsOnly(puk));
+                    // A blocked SIM takes the PUK together with the new PIN that replaces the old
+                    // one, "AT+CPIN=<PUK>,<new PIN>", both filtered to digits.
+                    serialPort.WriteLine("AT+CPIN="+DigitsOnly(puk)+","+DigitsOnly(newPin));
                     Thread.Sleep(3000);
 
                     String response = serialPort.ReadExisting();

@@ -79,6 +79,27 @@ namespace JalvaZo.Tests
         }
 
         [Fact]
+        public void ScansSkipAListedPortThatCannotBeOpened()
+        {
+            Attach("ttyUSB0");
+            // A usb-serial port (major 188) with no driver behind it, as when a modem is gone.
+            Directory.CreateDirectory("/sys/class/tty/ttyUSB9/device/tty");
+            Process.Start("mknod", "/dev/ttyUSB9 c 188 9").WaitForExit();
+            try
+            {
+                Assert.True(comPort.DetectModem());
+                Assert.Equal("/dev/ttyUSB0", comPort.GetPort());
+                Assert.Contains("+CPIN: READY", comPort.DetectSIM());
+                Assert.Contains("001010123456789", comPort.ReadSIM());
+            }
+            finally
+            {
+                File.Delete("/dev/ttyUSB9");
+                Directory.Delete("/sys/class/tty/ttyUSB9", true);
+            }
+        }
+
+        [Fact]
         public void DetectSIMRepliesWithTheLockedStatus()
         {
             Attach("ttyUSB0", "1234");
@@ -125,7 +146,7 @@ namespace JalvaZo.Tests
             {
                 Assert.False(comPort.SupplyPIN("0000", "/dev/ttyUSB0"));
             }
-            Assert.True(comPort.SupplyPUK("12345678", "/dev/ttyUSB0"));
+            Assert.True(comPort.SupplyPUK("12345678", "4321", "/dev/ttyUSB0"));
             Assert.Contains("+CPIN: READY", comPort.DetectSIM());
         }
     }
