@@ -84,7 +84,11 @@ namespace JalvaZo.Tests
             Attach("ttyUSB0");
             // A usb-serial port (major 188) with no driver behind it, as when a modem is gone.
             Directory.CreateDirectory("/sys/class/tty/ttyUSB9/device/tty");
-            Process.Start("mknod", "/dev/ttyUSB9 c 188 9").WaitForExit();
+            using (Process mknod = Process.Start("mknod", "/dev/ttyUSB9 c 188 9"))
+            {
+                mknod.WaitForExit();
+                Assert.Equal(0, mknod.ExitCode);
+            }
             try
             {
                 Assert.True(comPort.DetectModem());
