@@ -123,7 +123,7 @@ namespace JalvaZo
         {
             String[] ports = SerialPort.GetPortNames();
             Boolean modemFound = false;
-            String port_found = "";
+            String statusReply = "";
             for (int i = 0; i < ports.Length; i++)
             {
                 StringBuilder builder = new StringBuilder();
@@ -155,7 +155,7 @@ namespace JalvaZo
                     // The whole raw reply is returned, not a parsed status. It may include the
                     // echoed command, the +CPIN line and the trailing OK, so callers must search
                     // the text themselves.
-                    port_found = builder.ToString();
+                    statusReply = builder.ToString();
                 }
                 else
                     if (modemFound.Equals(true))
@@ -167,14 +167,14 @@ namespace JalvaZo
                     }
                 port.Close();
             }
-            return port_found;
+            return statusReply;
         }
 
         public String ReadSIM()
         {
             String[] ports = SerialPort.GetPortNames();
             Boolean modemFound = false;
-            String port_found = "";
+            String identityReply = "";
             for (int i = 0; i < ports.Length; i++)
             {
                 StringBuilder builder = new StringBuilder();
@@ -205,7 +205,7 @@ namespace JalvaZo
                     modemFound = true;
                     // The returned text holds the subscriber identity mixed with the rest of the
                     // reply. It is an empty string when no port answered OK.
-                    port_found = builder.ToString();
+                    identityReply = builder.ToString();
                 }
                 else
                     if (modemFound.Equals(true))
@@ -217,7 +217,7 @@ namespace JalvaZo
                     }
                 port.Close();
             }
-            return port_found;
+            return identityReply;
         }
 
         public Boolean SupplyPIN(String pin, String port)
