@@ -41,7 +41,6 @@ namespace JalvaZo
                 {
                     continue;
                 }
-                port.NewLine = "\r";
                 port.WriteLine("ATI1");
                 // ReadExisting returns only what is already buffered, so this wait is what lets
                 // the reply arrive. Each port costs about 3 seconds; four ports take about 12
@@ -94,7 +93,6 @@ namespace JalvaZo
                 {
                     continue;
                 }
-                port.NewLine = "\r";
                 port.WriteLine("AT+CPIN?");
                 Thread.Sleep(3000);
                 String response = port.ReadExisting();
@@ -144,7 +142,6 @@ namespace JalvaZo
                 {
                     continue;
                 }
-                port.NewLine = "\r";
                 port.WriteLine("AT+CPIN?");
                 Thread.Sleep(3000);
                 String response = port.ReadExisting();
@@ -195,7 +192,6 @@ namespace JalvaZo
                 {
                     continue;
                 }
-                port.NewLine = "\r";
                 port.WriteLine("AT+CIMI");
                 Thread.Sleep(3000);
                 String response = port.ReadExisting();
@@ -241,7 +237,6 @@ namespace JalvaZo
                     serialPort.RtsEnable = true;
                     serialPort.NewLine = "\r";
                     serialPort.Open();
-                    serialPort.NewLine = "\r";
 
                     // Only the digits of the PIN are sent, so "12 34" goes out as "AT+CPIN=1234".
                     // A null PIN sends "AT+CPIN=" with no value.
@@ -285,7 +280,6 @@ namespace JalvaZo
                     serialPort.RtsEnable = true;
                     serialPort.NewLine = "\r";
                     serialPort.Open();
-                    serialPort.NewLine = "\r";
 
                     // A blocked SIM takes the PUK together with the new PIN that replaces the old
                     // one, "AT+CPIN=<PUK>,<new PIN>", both filtered to digits.
